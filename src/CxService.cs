@@ -349,7 +349,7 @@ namespace ValtaBex
         {
             get
             {
-                return this.ProcessExist("SmartAudio3");
+                return this.ProcessExist("SACpl");
             }
         }
 

@@ -1,0 +1,70 @@
+using System;
+using System.Threading;
+using Microsoft.Win32;
+
+namespace ValtaBex.Util
+{
+    /// <summary>
+    /// Polls one registry value about once a second and raises RegistryKeyChangedEvent each time it
+    /// differs from the last one read. A missing key or value reads as the default.
+    /// </summary>
+    public class RegistryMonitor<T>
+    {
+        public class RegistryValueEventArgs : EventArgs
+        {
+            public T Value;
+
+            public RegistryValueEventArgs(T value)
+            {
+                Value = value;
+            }
+        }
+
+        public event EventHandler RegistryKeyChangedEvent;
+        public string _registryValueName;
+        private RegistryHive _registryHive;
+        private string _registryKey;
+        private T _defaultValue;
+
+        public RegistryMonitor(RegistryHive hive, string key, string valueName, T defaultValue)
+        {
+            _registryHive = hive;
+            _registryKey = key;
+            _registryValueName = valueName;
+            _defaultValue = defaultValue;
+        }
+
+        public void Start()
+        {
+            Thread monitorThread = new Thread(Monitor);
+            monitorThread.IsBackground = true;
+            monitorThread.Start();
+        }
+
+        private void Monitor()
+        {
+            T lastValue = ReadValue();
+            while (true)
+            {
+                Thread.Sleep(1000);
+                T value = ReadValue();
+                if (!Equals(value, lastValue))
+                {
+                    lastValue = value;
+                    EventHandler handler = RegistryKeyChangedEvent;
+                    if (handler != null)
+                    {
+                        handler(this, new RegistryValueEventArgs(value));
+                    }
+                }
+            }
+        }
+
+        private T ReadValue()
+        {
+            T value = _defaultValue;
+            RegistryUtils.Read(_registryHive, _registryKey, _registryValueName, ref value);
+            return value;
+        }
+    }
+}
