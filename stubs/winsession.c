@@ -64,7 +64,7 @@ static void *reap(void *pid)
 }
 
 /* Splits the command line at spaces; double quotes group. */
-static int split(char *line, char **argv, int max)
+static void split(char *line, char **argv, int max)
 {
     int argc = 0;
     while (*line && argc < max - 1) {
@@ -80,7 +80,6 @@ static int split(char *line, char **argv, int max)
             *line++ = '\0';
     }
     argv[argc] = NULL;
-    return argc;
 }
 
 int CreateProcessAsUser(void *token, const char *applicationName, char *commandLine, void *processAttributes,
