@@ -321,6 +321,22 @@ namespace ValtaBex
         protected override void OnStop()
         {
             CxEventLog.Log("CxService::OnStop", EventLogEntryType.Information);
+
+            // The next OnStart makes new monitors and starts the timer again.
+            if (_retaskingMonitor != null)
+            {
+                _retaskingMonitor.Stop();
+                _retaskingMonitor = null;
+            }
+            if (_callAppsMonitor != null)
+            {
+                _callAppsMonitor.Stop();
+                _callAppsMonitor = null;
+            }
+            if (_aliveTimer != null)
+            {
+                _aliveTimer.Stop();
+            }
         }
         #endregion
 

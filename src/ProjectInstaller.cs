@@ -25,10 +25,12 @@ namespace ValtaBex
         /// </summary>
         private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
         {
-            ServiceController sc = new ServiceController(serviceInstaller.ServiceName);
-            if (sc.Status != ServiceControllerStatus.Running)
+            using (ServiceController sc = new ServiceController(serviceInstaller.ServiceName))
             {
-                sc.Start();
+                if (sc.Status != ServiceControllerStatus.Running)
+                {
+                    sc.Start();
+                }
             }
         }
 

@@ -21,6 +21,11 @@ namespace ValtaBex.Tests
             {
                 OnStart(new string[0]);
             }
+
+            public new void Stop()
+            {
+                OnStop();
+            }
         }
 
         private const string SmartAudioArguments = " /sa3 /nv:3.0+ /uid:IXVEVO-NB-AIO /s /dne";
@@ -84,7 +89,7 @@ namespace ValtaBex.Tests
         {
             InstallApps(SmartAudio, MicTray, Flow);
 
-            RunService(() => Assert.True(WaitFor(() => Launched("Flow").Length == 1)));
+            RunService(_ => Assert.True(WaitFor(() => Launched("Flow").Length == 1)));
 
             Assert.Equal(new[] { SmartAudio + SmartAudioArguments }, Launched("SACpl"));
             Assert.Equal(new[] { MicTray }, Launched("MicTray64"));
@@ -97,7 +102,7 @@ namespace ValtaBex.Tests
             InstallApps(SmartAudio);
             Process.Start(new ProcessStartInfo(SmartAudio, "own") { UseShellExecute = false });
 
-            RunService(() => Thread.Sleep(2000));
+            RunService(_ => Thread.Sleep(2000));
 
             Assert.Equal(new[] { SmartAudio + " own" }, Launched("SACpl"));
         }
@@ -107,7 +112,7 @@ namespace ValtaBex.Tests
         {
             InstallApps(MicTray, Flow);
 
-            RunService(() => Assert.True(WaitFor(() => Launched("Flow").Length == 1)));
+            RunService(_ => Assert.True(WaitFor(() => Launched("Flow").Length == 1)));
 
             Assert.Single(Launched("MicTray64"));
             Assert.Contains("CxService::FileExist file = " + Drive + @"\Program Files\CALLARIO\SA3\IXVEVO-NB-AIO\SACpl.exe, isExist = False", Log());
@@ -118,7 +123,7 @@ namespace ValtaBex.Tests
         {
             InstallApps(SmartAudio);
 
-            RunService(() =>
+            RunService(_ =>
             {
                 Assert.True(WaitFor(() => Launched("SACpl").Length == 1));
                 Process.GetProcessesByName("SACpl")[0].Kill();
@@ -135,7 +140,7 @@ namespace ValtaBex.Tests
         {
             InstallApps(MicTray);
 
-            RunService(() =>
+            RunService(_ =>
             {
                 Assert.True(WaitFor(() => Launched("MicTray64").Length == 1));
                 // Past the first 5-second pass, the alive timer has backed off to 90 seconds.
@@ -148,6 +153,25 @@ namespace ValtaBex.Tests
             Assert.Contains("CxService::OnRegistryKeyChanged CallApps", Log());
         }
 
+        [Fact]
+        public void StopEndsTheAliveTimerAndTheRegistryMonitors()
+        {
+            InstallApps(SmartAudio);
+
+            RunService(service =>
+            {
+                Assert.True(WaitFor(() => Launched("SACpl").Length == 1));
+                // Gives the launch thread time to start the alive timer, still at 5 seconds.
+                Thread.Sleep(1000);
+                service.Stop();
+                Process.GetProcessesByName("SACpl")[0].Kill();
+                RegistryUtils.Write(RegistryHive.LocalMachine, GlobalDefinitions.JackSenseKey, GlobalDefinitions.JackSenseRegValue, Environment.TickCount);
+                Thread.Sleep(7000);
+            });
+
+            Assert.Empty(Launched("SACpl"));
+        }
+
         private static void RunMain(string argument)
         {
             typeof(CxService).Assembly.EntryPoint.Invoke(null, new object[] { new[] { argument } });
@@ -157,13 +181,14 @@ namespace ValtaBex.Tests
         /// Runs the service in an application domain of its own, so that its timer and registry
         /// monitors end with the test.
         /// </summary>
-        private static void RunService(Action whileRunning)
+        private static void RunService(Action<TestService> whileRunning)
         {
             AppDomain domain = AppDomain.CreateDomain("CxService", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                ((TestService)domain.CreateInstanceAndUnwrap(typeof(TestService).Assembly.FullName, typeof(TestService).FullName)).Start();
-                whileRunning();
+                TestService service = (TestService)domain.CreateInstanceAndUnwrap(typeof(TestService).Assembly.FullName, typeof(TestService).FullName);
+                service.Start();
+                whileRunning(service);
             }
             finally
             {

@@ -5,8 +5,8 @@ using Microsoft.Win32;
 namespace ValtaBex.Util
 {
     /// <summary>
-    /// Polls one registry value about once a second and raises RegistryKeyChangedEvent each time it
-    /// differs from the last one read. A missing key or value reads as the default.
+    /// Polls one registry value about once a second until Stop and raises RegistryKeyChangedEvent
+    /// each time it differs from the last one read. A missing key or value reads as the default.
     /// </summary>
     public class RegistryMonitor<T>
     {
@@ -25,6 +25,7 @@ namespace ValtaBex.Util
         private RegistryHive _registryHive;
         private string _registryKey;
         private T _defaultValue;
+        private ManualResetEvent _stopEvent = new ManualResetEvent(false);
 
         public RegistryMonitor(RegistryHive hive, string key, string valueName, T defaultValue)
         {
@@ -41,12 +42,16 @@ namespace ValtaBex.Util
             monitorThread.Start();
         }
 
+        public void Stop()
+        {
+            _stopEvent.Set();
+        }
+
         private void Monitor()
         {
             T lastValue = ReadValue();
-            while (true)
+            while (!_stopEvent.WaitOne(1000))
             {
-                Thread.Sleep(1000);
                 T value = ReadValue();
                 if (!Equals(value, lastValue))
                 {
