@@ -26,7 +26,7 @@ namespace ValtaBex
         private int _launchDelay;
         private string _sessionUserName = string.Empty;
         private bool _enableJackSense = false;
-        private AudioSSPHelper _hplerAudioSSP;
+        private AudioSSPHelper _audioSSPHelper;
         private System.ComponentModel.IContainer components = null;
         #endregion
         public CxService()
@@ -50,9 +50,9 @@ namespace ValtaBex
         {
             CxEventLog.Log("CxService::OnStart", EventLogEntryType.Information);
 
-            if (_hplerAudioSSP == null)
+            if (_audioSSPHelper == null)
             {
-                _hplerAudioSSP = new AudioSSPHelper();
+                _audioSSPHelper = new AudioSSPHelper();
             }
 
             // Monitor jack sense registry.
