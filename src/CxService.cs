@@ -130,8 +130,6 @@ namespace ValtaBex
         #region Event handlers
         private void OnRegistryKeyChanged(object sender, EventArgs e)
         {
-            var eventChanged = (RegistryMonitor<int>.RegistryValueEventArgs)e;
-
             if (((RegistryMonitor<int>)sender)._registryValueName == GlobalDefinitions.JackSenseRegValue)
             {
                 CxEventLog.Log("CxService::OnRegistryKeyChanged JackSense", EventLogEntryType.Information);
