@@ -23,7 +23,7 @@ namespace ValtaBex
         /// The service starts right after install instead of waiting for the next boot. The start
         /// is skipped if the service is already running.
         /// </summary>
-        private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void serviceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
             using (ServiceController sc = new ServiceController(serviceInstaller.ServiceName))
             {
@@ -65,7 +65,7 @@ namespace ValtaBex
             this.serviceInstaller.DisplayName = "ValtaBex";
             this.serviceInstaller.ServiceName = "ValtaBex";
             this.serviceInstaller.StartType = ServiceStartMode.Automatic;
-            this.serviceInstaller.AfterInstall += new InstallEventHandler(this.serviceInstaller1_AfterInstall);
+            this.serviceInstaller.AfterInstall += new InstallEventHandler(this.serviceInstaller_AfterInstall);
             // 
             // ProjectInstaller
             // 
