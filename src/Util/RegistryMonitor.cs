@@ -10,16 +10,6 @@ namespace ValtaBex.Util
     /// </summary>
     public class RegistryMonitor<T>
     {
-        public class RegistryValueEventArgs : EventArgs
-        {
-            public T Value;
-
-            public RegistryValueEventArgs(T value)
-            {
-                Value = value;
-            }
-        }
-
         public event EventHandler RegistryKeyChangedEvent;
         public string _registryValueName;
         private RegistryHive _registryHive;
@@ -59,7 +49,7 @@ namespace ValtaBex.Util
                     EventHandler handler = RegistryKeyChangedEvent;
                     if (handler != null)
                     {
-                        handler(this, new RegistryValueEventArgs(value));
+                        handler(this, EventArgs.Empty);
                     }
                 }
             }
